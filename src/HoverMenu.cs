@@ -170,3 +170,10 @@ internal static class HoverMenuRegistry
         foreach (var menu in byPanel.Values) menu.OnSessionClosed(session.ID);
     }
 }
+
+/// <summary>悬停菜单的摆放：贴在悬停对象的屏幕锚点，或跟随指针。</summary>
+public enum HoverMenuPlacement
+{
+    ObjectScreenAnchor = 0,
+    Pointer = 1,
+}

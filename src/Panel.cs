@@ -382,8 +382,10 @@ public class Panel
         Render();
     }
 
+    /// <summary>挂接终端退出：面板随之退出。</summary>
     internal void OnTerminalQuit()
     {
+        Exit();
     }
 
     /// <summary>

@@ -8,6 +8,8 @@ namespace FairyView;
 
 public class PutVector : PutStraightLine
 {
+    public PutVector(string name, System.Numerics.Vector3 start, System.Numerics.Vector3 end) : base(name, start, end) { }
+
     internal override Dictionary<string, object> ToOp()
     {
         var d = LineOp("vector");

@@ -107,7 +107,7 @@ internal sealed class SceneStore
 	}
 
 	// a client wants layer tiles -> the layer's request hook
-	public void DispatchTileRequest(Terminal session, string layer, (int L, int X, int Y)[] tiles)
+	public void DispatchTileRequest(Terminal session, string layer, (int ix, int iy, int lod)[] tiles)
 	{
 		PutTileLayer? t;
 		lock (sync)

@@ -113,7 +113,7 @@ public class PickPoints : SceneUIOperation<PickFeedback> {
 /// Each result record is (name, selector bits, first sub-item name), parsed by ParseSelRecord.
 /// </summary>
 public class SelectObjects : SceneUIOperation<(string, System.Collections.BitArray, string)[]> {
-  public SelectionMode Mode;
+  public SelectObject.SelectionMode Mode;
   private string[] lastFeedbackNames;
   public override string Name { get; set; } = "Select Objects";
   public float PaintRadius = 10f;
@@ -127,7 +127,7 @@ public class SelectObjects : SceneUIOperation<(string, System.Collections.BitArr
   /// </summary>
   private int lastFeedbackAfterState = -1;
 
-  public SelectObjects(SelectionMode mode) { Mode = mode; }
+  public SelectObjects(SelectObject.SelectionMode mode) { Mode = mode; }
 
   internal override Dictionary<string, object> ToOp() {
     // Sticky mode requires Adjustable, and this is checked when the message is built.
@@ -140,7 +140,7 @@ public class SelectObjects : SceneUIOperation<(string, System.Collections.BitArr
   }
 
   // 选择模式会话内变更，仅广播 op 状态
-  public void SetSelectionMode(SelectionMode m, float radius = 10f) {
+  public void SetSelectionMode(SelectObject.SelectionMode m, float radius = 10f) {
     // Fields are updated as well, so a later ToOp or a replay sends the new mode rather than the
     // mode used at construction.
     Mode = m; PaintRadius = radius;
@@ -565,4 +565,23 @@ public class PutViewportVector : SceneProp {
     ["op"] = "viewportvector", ["name"] = Name, ["start"] = Wire.Vec(Start), ["dir"] = Wire.Vec(Direction),
     ["propAnchor"] = PropAnchor, ["size"] = Size, ["width"] = Width, ["color"] = Wire.Rgba(Color)
   };
+}
+
+/// <summary>
+/// Degrees of freedom a Manipulation offers, as flags: axes to move along and to turn about.
+/// </summary>
+[Flags]
+public enum ManipulateDof {
+  None = 0,
+  MoveX = 1, MoveY = 2, MoveZ = 4,
+  RotateX = 8, RotateY = 16, RotateZ = 32,
+  Move = MoveX | MoveY | MoveZ,
+  Rotate = RotateX | RotateY | RotateZ,
+  All = Move | Rotate,
+}
+
+/// <summary>图像面片的纹理采样方式。</summary>
+public enum ImageQuadFilter {
+  Nearest = 0,
+  Bilinear = 1,
 }

@@ -447,3 +447,10 @@ internal static class PageStatusBarRegistry
       return view.Count == 0 ? null : view;
    }
 }
+
+/// <summary>视图模式：三维自由视角或俯视。</summary>
+public enum ViewMode
+{
+   ThreeD = 0,
+   TopDown = 1,
+}

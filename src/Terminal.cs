@@ -27,6 +27,9 @@ public abstract class Terminal
 	internal virtual void PostText(string json, string? volatileKey, bool urgent, Action? onSent, Action? onReplaced)
 		=> PostText(json, volatileKey);
 	internal abstract void PostBinary(byte[] frame, string? volatileKey = null);
+	// onFail runs when the frame is dropped unsent (replaced by a newer one under the same key).
+	internal virtual void PostBinary(byte[] frame, string? volatileKey, Action? onSent, Action? onFail)
+		=> PostBinary(frame, volatileKey);
 
 	public virtual string Description => "terminal";
 

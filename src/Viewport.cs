@@ -68,6 +68,8 @@ public class Viewport : Panel
             OpRegistry.OnViewportClosed(ViewportName,Terminal);
             if (!store.Retained) SceneRegistry.Drop(ViewportName);   // 默认立刻释放；Retained=跳过
         };
+        // The viewport shell goes on screen as soon as the viewport exists.
+        Show();
     }
 
     /// <summary>把道具加入本视口的场景。</summary>
@@ -206,4 +208,20 @@ public class Viewport : Panel
         // The pixel stream coordinator is told about the change after the message has been posted.
         FairyView.Server.PixelStreamCoordinator.OnTransportChanged(ViewportName, transport, options);
     }
+}
+
+/// <summary>视口的传输方式：Scene = 客户端自己渲染场景；Pixel = 渲染端出图，服务器转发像素帧。</summary>
+public enum Transport
+{
+    Scene = 0,
+    Pixel = 1,
+}
+
+/// <summary>像素流参数：画面尺寸、帧率与 JPEG 质量。</summary>
+public class PixelStreamOptions
+{
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public int Fps { get; set; } = 30;
+    public int Quality { get; set; } = 80;
 }

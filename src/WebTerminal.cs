@@ -169,7 +169,7 @@ public class WebTerminal : Terminal
     internal void StorePointerReport(string viewport, PointerPose incoming)
     {
         if (string.IsNullOrEmpty(viewport)) return;
-        incoming.ReportTick = Environment.TickCount64;
+        incoming = incoming with { ReportTick = Environment.TickCount64 };
         pointerPoses[viewport] = incoming;
     }
 
@@ -183,9 +183,9 @@ public class WebTerminal : Terminal
         if (string.IsNullOrEmpty(viewport)) return;
         var now = Environment.TickCount64;
         cameraPoses.TryGetValue(viewport, out var prev);
-        incoming.ByUserGesture = gesture;
-        incoming.ReportTick = now;
-        incoming.LastGestureTick = gesture ? now : prev.LastGestureTick;
+        incoming = incoming with { ByUserGesture = gesture };
+        incoming = incoming with { ReportTick = now };
+        incoming = incoming with { LastGestureTick = gesture ? now : prev.LastGestureTick };
         cameraPoses[viewport] = incoming;
     }
 
@@ -355,6 +355,7 @@ public class WebTerminal : Terminal
     internal override void PostText(string json, string volatileKey = null) => Enqueue(Encoding.UTF8.GetBytes(json), true, volatileKey, false, null, null);
     internal override void PostText(string json, string volatileKey, bool urgent, Action onSent, Action onReplaced) => Enqueue(Encoding.UTF8.GetBytes(json), true, volatileKey, urgent, onSent, onReplaced);
     internal override void PostBinary(byte[] frame, string volatileKey = null) => Enqueue(frame, false, volatileKey, false, null, null);
+    internal override void PostBinary(byte[] frame, string volatileKey, Action onSent, Action onFail) => Enqueue(frame, false, volatileKey, false, onSent, onFail);
     /// <summary>
     /// Drops everything once the session is dead. A keyed item first tries to overwrite its queued
     /// predecessor; otherwise it joins a queue, where new keyed binary frames may be dropped at

@@ -1,0 +1,4 @@
+/*
+ * Declares the FairyView.UI namespace that files import; it holds no types of its own.
+ */
+namespace FairyView.UI;
