@@ -48,7 +48,7 @@ public static class WebServer
             using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
             await RunSession(socket, $"{ctx.Connection.RemoteIpAddress}:{ctx.Connection.RemotePort}");
         });
-        app.Run(ServeFile);
+        app.MapFallback(ServeFile);
         app.StartAsync().GetAwaiter().GetResult();
     }
 
