@@ -48,7 +48,7 @@ public static class WebServer
             using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
             await RunSession(socket, $"{ctx.Connection.RemoteIpAddress}:{ctx.Connection.RemotePort}");
         });
-        app.MapFallback(ServeFile);
+        app.MapFallback("{**path}", ServeFile);
         app.StartAsync().GetAwaiter().GetResult();
     }
 
