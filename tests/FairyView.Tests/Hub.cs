@@ -24,6 +24,12 @@ static class Hub
 	});
 	public static int Port => port.Value;
 	public static Uri Http(string path) => new($"http://localhost:{Port}{path}");
+
+	/// <summary>Waits until the condition holds, or the timeout passes.</summary>
+	public static async Task Until(Func<bool> cond, int ms = 3000)
+	{
+		for (var end = DateTime.UtcNow.AddMilliseconds(ms); !cond() && DateTime.UtcNow < end;) await Task.Delay(10);
+	}
 }
 
 /// <summary>A WebSocket client that acks every message, as the browser does.</summary>

@@ -111,15 +111,17 @@ public class HubTests
 			await using var b = await Client.Connect();
 			var wid = WidgetId(b.Text(e => e.TryGetProperty("id", out var id) && id.GetInt32() == panel.ID).Value, "bt");
 			string Lock = $"{{\"t\":\"lock\",\"pid\":{panel.ID},\"wid\":\"{wid}\"}}";
+			int Count() { lock (audit) return audit.Count; }
 			await a.Send(Lock);
-			await Task.Delay(200);
+			await Hub.Until(() => Count() == 1);
 			await b.Send(Lock);
 			await b.Send(Ev(panel.ID, wid));
+			await Hub.Until(() => Count() == 2);
 			await Task.Delay(200);
 			Assert.Equal(0, edits);
 			await a.DisposeAsync();
 			await b.Send(Lock);
-			await Task.Delay(200);
+			await Hub.Until(() => Count() == 3);
 			lock (audit) Assert.Equal(new[] { "acquire", "denied", "acquire" }, audit);
 		}
 		finally { LockManager.Audit -= log; panel.Exit(); }
@@ -162,7 +164,7 @@ public class HubTests
 		await c.Send("not json");
 		await c.Send("{\"t\":\"nonsense\"}");
 		await c.Send("{\"t\":\"camera\",\"viewport\":\"v\",\"pose\":{\"distance\":7,\"lookAt\":[1,2,3]}}");
-		await Task.Delay(200);
+		await Hub.Until(() => session.TryGetCamera("v", out _));
 		Assert.True(session.TryGetCamera("v", out var pose));
 		Assert.Equal(7, pose.Distance);
 		Assert.Equal(new System.Numerics.Vector3(1, 2, 3), pose.LookAt);
