@@ -59,4 +59,29 @@ public class RuleTests
 			Assert.Equal((1, 2, 3), tiles.Single());
 		}
 	}
+
+	[Fact]
+	public async Task Operation_MigratesToPopoutThatTakesItsViewport_OldTargetIgnored_CancelTerminates()
+	{
+		var vp = new Viewport(ServerTerminal.Instance, name: "ops");
+		await using var a = await Client.Connect();
+		await Task.Delay(100);
+		var root = ServerTerminal.Sessions.Values.MaxBy(s => s.ID);
+		int terminated = 0;
+		var op = new PickPoints { Terminated = () => terminated++ };
+		vp.Start(op, root);
+		Assert.Equal(op.OpID, a.Text("wsop").Value.GetProperty("op").GetInt32());
+		await using var b = await Client.Connect();
+		await b.Send($"{{\"t\":\"popout\",\"parent\":{root.ID},\"pid\":0,\"viewport\":\"ops\"}}");
+		Assert.Equal("end", a.Text("wsop").Value.GetProperty("kind").GetString());
+		var start = b.Text("wsop").Value;
+		Assert.Equal(("start", op.OpID), (start.GetProperty("kind").GetString(), start.GetProperty("op").GetInt32()));
+		string cancel = $"{{\"t\":\"op\",\"op\":{op.OpID},\"kind\":\"cancel\"}}";
+		await a.Send(cancel);
+		await Task.Delay(200);
+		Assert.Equal(0, terminated);
+		await b.Send(cancel);
+		await Hub.Until(() => terminated > 0);
+		Assert.Equal(1, terminated);
+	}
 }
