@@ -7,6 +7,7 @@
  */
 using System.Net.WebSockets;
 using System.Text;
+using FairyView.Protocol;
 
 var uri = new Uri(args.Length > 0 ? args[0] : "ws://localhost:8081/ws");
 using var socket = new ClientWebSocket();
@@ -53,7 +54,7 @@ while ((line = Console.ReadLine()) != null && socket.State == WebSocketState.Ope
         var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 3 || !File.Exists(parts[2])) { Console.WriteLine("usage: /render <viewport> <image file>"); continue; }
         await Send(Encoding.UTF8.GetBytes("{\"t\":\"renderer\"}"), WebSocketMessageType.Text);
-        await Send(PixelFrame(parts[1], File.ReadAllBytes(parts[2])), WebSocketMessageType.Binary);
+        await Send(BinFrame.MakePixelFrame(parts[1], File.ReadAllBytes(parts[2])), WebSocketMessageType.Binary);
         continue;
     }
     await Send(Encoding.UTF8.GetBytes(line), WebSocketMessageType.Text);
@@ -65,20 +66,6 @@ if (socket.State == WebSocketState.Open)
     finally { sendLock.Release(); }
 }
 await receiving;
-
-// [0x05][u16 len + UTF-8 viewport][i32 len][image], as src/Protocol/BinFrame.cs lays it out.
-static byte[] PixelFrame(string viewport, byte[] image)
-{
-    using var ms = new MemoryStream();
-    using var bw = new BinaryWriter(ms);
-    var name = Encoding.UTF8.GetBytes(viewport);
-    bw.Write((byte)5);
-    bw.Write((ushort)name.Length);
-    bw.Write(name);
-    bw.Write(image.Length);
-    bw.Write(image);
-    return ms.ToArray();
-}
 
 // Type byte, then the chunk header for type 6 or the leading name string for the others.
 static string Summary(byte[] d)
