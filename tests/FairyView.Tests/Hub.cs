@@ -40,11 +40,17 @@ sealed class Client : IAsyncDisposable
 	readonly SemaphoreSlim sendLock = new(1, 1);
 	Task loop;
 
+	/// <summary>The server's session for this client: the newest one once it is listed.</summary>
+	public WebTerminal Session { get; private set; }
+
 	public static async Task<Client> Connect()
 	{
 		var c = new Client();
+		int last = ServerTerminal.Sessions.Keys.DefaultIfEmpty().Max();
 		await c.ws.ConnectAsync(new Uri($"ws://localhost:{Hub.Port}/ws"), CancellationToken.None);
 		c.loop = Task.Run(c.Receive);
+		await Hub.Until(() => ServerTerminal.Sessions.Keys.Any(k => k > last));
+		c.Session = ServerTerminal.Sessions.Values.MaxBy(s => s.ID);
 		return c;
 	}
 

@@ -17,7 +17,7 @@ public class HubTests
 
 	static bool Own(JsonElement e) => e.GetProperty("t").GetString() == "panel" && !e.GetProperty("global").GetBoolean();
 
-	static string Ev(int pid, string wid) => $"{{\"t\":\"ev\",\"pid\":{pid},\"wid\":\"{wid}\",\"kind\":\"click\"}}";
+	internal static string Ev(int pid, string wid) => $"{{\"t\":\"ev\",\"pid\":{pid},\"wid\":\"{wid}\",\"kind\":\"click\"}}";
 
 	[Fact]
 	public async Task Start_ServesTitleFaviconFilesAndMissingAs404()
@@ -159,8 +159,7 @@ public class HubTests
 	public async Task CameraReport_IsStoredForThatSession_AndBadMessagesKeepItAlive()
 	{
 		await using var c = await Client.Connect();
-		await Task.Delay(100);
-		var session = ServerTerminal.Sessions.Values.MaxBy(s => s.ID);
+		var session = c.Session;
 		await c.Send("not json");
 		await c.Send("{\"t\":\"nonsense\"}");
 		await c.Send("{\"t\":\"camera\",\"viewport\":\"v\",\"pose\":{\"distance\":7,\"lookAt\":[1,2,3]}}");

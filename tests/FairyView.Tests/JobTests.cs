@@ -28,7 +28,7 @@ public class JobTests
 			await using var c = await Client.Connect();
 			var def = c.Text(e => e.TryGetProperty("id", out var id) && id.GetInt32() == panel.ID).Value.GetProperty("def");
 			Assert.True(def.GetProperty("toolbar").GetBoolean());
-			await c.Send($"{{\"t\":\"ev\",\"pid\":{panel.ID},\"wid\":\"{def.GetProperty("widgets")[0].GetProperty("id").GetString()}\",\"kind\":\"click\"}}");
+			await c.Send(HubTests.Ev(panel.ID, def.GetProperty("widgets")[0].GetProperty("id").GetString()));
 			await Hub.Until(() => clicks > 0);
 			Assert.Equal(1, clicks);
 		}
@@ -40,8 +40,7 @@ public class JobTests
 	{
 		var vp = new Viewport(ServerTerminal.Instance, name: "states");
 		await using var a = await Client.Connect();
-		await Task.Delay(100);
-		var sessionA = ServerTerminal.Sessions.Values.MaxBy(s => s.ID);
+		var sessionA = a.Session;
 		vp.Issue(new SetAppearance { PointScale = 3 });
 		vp.Issue(new SetViewportHud(), sessionA);
 		new SetMainMenuBar { Show = true }.IssueToAllTerminals();

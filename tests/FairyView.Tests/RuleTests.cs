@@ -46,8 +46,7 @@ public class RuleTests
 		var got = new List<(Terminal, string, (int, int, int)[])>();
 		vp.AddProp(new PutTileLayer("L", 10) { OnRequest = (t, l, tiles) => { lock (got) got.Add((t, l, tiles)); } });
 		await using var c = await Client.Connect();
-		await Task.Delay(100);
-		var session = ServerTerminal.Sessions.Values.MaxBy(s => s.ID);
+		var session = c.Session;
 		await c.Send("{\"t\":\"tiles\",\"scene\":\"tiles\",\"layer\":\"nope\",\"tiles\":[[0,0,0]]}");
 		await c.Send("{\"t\":\"tiles\",\"scene\":\"tiles\",\"layer\":\"L\",\"tiles\":[[1,2,3]]}");
 		await Hub.Until(() => { lock (got) return got.Count > 0; });
@@ -65,8 +64,7 @@ public class RuleTests
 	{
 		var vp = new Viewport(ServerTerminal.Instance, name: "ops");
 		await using var a = await Client.Connect();
-		await Task.Delay(100);
-		var root = ServerTerminal.Sessions.Values.MaxBy(s => s.ID);
+		var root = a.Session;
 		int terminated = 0;
 		var op = new PickPoints { Terminated = () => terminated++ };
 		vp.Start(op, root);
