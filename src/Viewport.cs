@@ -193,20 +193,26 @@ public class Viewport : Panel
     }
     public void SetTransport(Transport transport, PixelStreamOptions? options = null)
     {
+        (Terminal ?? ServerTerminal.Instance).PostText(TransportMessage(ViewportName, transport, options));
+        // The pixel stream coordinator is told about the change after the message has been posted.
+        FairyView.Server.PixelStreamCoordinator.OnTransportChanged(ViewportName, transport, options);
+    }
+
+    /// <summary>The "transport" message of SetTransport; the pixel stream coordinator replays it to new sessions.</summary>
+    internal static string TransportMessage(string viewportName, Transport transport, PixelStreamOptions? options)
+    {
         const string type = "transport";
         // The message carries the viewport name and the numeric transport mode, plus size, fps and
         // quality only when options are given.
         var msg = Wire.Msg(type);
-        msg["viewport"] = this.ViewportName;
+        msg["viewport"] = viewportName;
         msg["mode"] = (int)transport;
         if (options is not null) msg["options"] = new Dictionary<string, object?>
         {
             ["w"] = options.Width, ["h"] = options.Height,
             ["fps"] = options.Fps, ["q"] = options.Quality,
         };
-        (Terminal ?? ServerTerminal.Instance).PostText(Wire.Ser(msg));
-        // The pixel stream coordinator is told about the change after the message has been posted.
-        FairyView.Server.PixelStreamCoordinator.OnTransportChanged(ViewportName, transport, options);
+        return Wire.Ser(msg);
     }
 }
 

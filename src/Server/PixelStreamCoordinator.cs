@@ -2,7 +2,7 @@
  * Keeps which viewports stream pixels instead of scene data, and relays the encoded frames that a
  * renderer session sends for such a viewport to every viewer of it as PixelFrame (type 5) frames.
  * A viewer that is handed frames for a viewport lists it in its PixelViewports until the viewport
- * goes back to scene transport.
+ * goes back to scene transport. A session that comes up later is told which viewports stream pixels.
  */
 using System.Collections.Concurrent;
 using System.Text;
@@ -21,6 +21,13 @@ internal static class PixelStreamCoordinator
         pixelViewports.TryRemove(viewport, out _);
         foreach (var s in ServerTerminal.Sessions.Values)
             lock (s.PixelViewports) s.PixelViewports.Remove(viewport);
+    }
+
+    /// <summary>Tells a session that has just come up which viewports stream pixels, with their options.</summary>
+    internal static void ReplayTo(WebTerminal session)
+    {
+        foreach (var (viewport, options) in pixelViewports)
+            session.PostText(Viewport.TransportMessage(viewport, Transport.Pixel, options));
     }
 
     /// <summary>The viewport streams pixels for every session.</summary>

@@ -95,6 +95,7 @@ public static class WebServer
     {
         session.authenticated = true;
         SceneRegistry.ReplayAll(session);
+        PixelStreamCoordinator.ReplayTo(session);
         Painter.ReplayTo(session);
         PlotStream.ReplayTo(session);
         ImageStream.ReplayTo(session);

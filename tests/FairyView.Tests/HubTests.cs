@@ -143,6 +143,20 @@ public class HubTests
 	}
 
 	[Fact]
+	public async Task PixelTransport_ToldToSessionsThatConnectLater_UntilBackToScene()
+	{
+		var vp = new Viewport(ServerTerminal.Instance, name: "px");
+		vp.SetTransport(Transport.Pixel, new PixelStreamOptions { Width = 4, Height = 4 });
+		static bool Px(JsonElement e) => e.GetProperty("t").GetString() == "transport" && e.GetProperty("viewport").GetString() == "px";
+		await using (var c = await Client.Connect())
+			Assert.Equal("{\"t\":\"transport\",\"viewport\":\"px\",\"mode\":1,\"options\":{\"w\":4,\"h\":4,\"fps\":30,\"q\":80}}",
+				c.Text(Px)?.GetRawText());
+		vp.SetTransport(Transport.Scene);
+		await using var later = await Client.Connect();
+		Assert.Null(later.Text(Px, 300));
+	}
+
+	[Fact]
 	public async Task MeshBlob_ReplayedToNewSessionAndFetchedByHash()
 	{
 		var vp = new Viewport(ServerTerminal.Instance, name: "blobs");
