@@ -37,6 +37,9 @@ public static class WebServer
         builder.WebHost.ConfigureKestrel(o => o.ListenAnyIP(port));
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
+        // The host's console lifetime takes Ctrl+C and SIGTERM and only stops the web host, while Use
+        // keeps the process alive: end the process then, as the signal would without the server.
+        app.Lifetime.ApplicationStopping.Register(() => Environment.Exit(0));
         app.UseWebSockets();
         var page = $"<!doctype html><html><head><meta charset=\"utf-8\"><title>{System.Net.WebUtility.HtmlEncode(name ?? "FairyView")}</title>" +
                    "<link rel=\"icon\" href=\"/favicon.ico\"></head><body></body></html>";
