@@ -10,7 +10,8 @@ using System.Text.Json;
 namespace FairyView.Auth;
 
 /// <summary>User accounts. Stored in accounts.json: [{"name":"user1","pass":"x","role":"operator"}].
-/// Passwords are kept as sha256 hex. Without any accounts, no login succeeds.</summary>
+/// Passwords are taken as sha256 hex and kept salted and stretched (PBKDF2) over that hex.
+/// Without any accounts, no login succeeds.</summary>
 public static class Accounts
 {
     public class Account
@@ -32,13 +33,17 @@ public static class Accounts
         return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? ""))).ToLowerInvariant();
     }
 
+    /// <summary>"salt hex:PBKDF2 hex" of a sha256 hex, as an account keeps it.</summary>
+    static string Stretch(string sha256Hex, byte[] salt) => Convert.ToHexString(salt) + ":"
+        + Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(sha256Hex ?? "", salt, 600_000, HashAlgorithmName.SHA256, 32));
+
     /// <summary>Add or replace a user; the password is hashed here.</summary>
     public static void AddUser(string name, string password, Role role)
     {
         lock (accounts)
         {
             accounts.RemoveAll(a => a.Name == name);
-            accounts.Add(new Account { Name = name, PassHash = Hash(password), Role = role });
+            accounts.Add(new Account { Name = name, PassHash = Stretch(Hash(password), RandomNumberGenerator.GetBytes(16)), Role = role });
         }
     }
 
@@ -58,9 +63,9 @@ public static class Accounts
                     var a = new Account
                     {
                         Name = el.GetProperty("name").GetString(),
-                        PassHash = el.TryGetProperty("passHash", out var ph)
+                        PassHash = Stretch(el.TryGetProperty("passHash", out var ph)
                             ? ph.GetString()?.ToLowerInvariant()
-                            : Hash(el.GetProperty("pass").GetString()),
+                            : Hash(el.GetProperty("pass").GetString()), RandomNumberGenerator.GetBytes(16)),
                     };
                     if (el.TryGetProperty("role", out var r) && Enum.TryParse<Role>(r.GetString(), true, out var role))
                         a.Role = role;
@@ -82,7 +87,7 @@ public static class Accounts
         info = null; token = null;
         Account a;
         lock (accounts) a = accounts.FirstOrDefault(x => x.Name == user);
-        if (a == null || a.PassHash != Hash(pass)) return false;
+        if (a == null || a.PassHash != Stretch(Hash(pass), Convert.FromHexString(a.PassHash[..32]))) return false;
         info = new UserInfo { Name = a.Name, Role = a.Role, IsAnonymous = false };
         token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         tokens[token] = info;
