@@ -318,6 +318,9 @@ public sealed class PlotStream
             foreach (var s in order) { s.T.Clear(); s.V.Clear(); s.Grid = null; s.ClearPending = true; }
             dirty = true;
         }
+        // The removal frame goes out now: once the stream leaves the registry, no timer tick
+        // flushes it.
+        Flush();
         // Removing by key and value removes the entry only while it still points to this instance,
         // so a newer stream with the same name stays registered.
         streams.TryRemove(new KeyValuePair<string, PlotStream>(Name, this));

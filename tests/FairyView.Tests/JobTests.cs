@@ -67,7 +67,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public async Task PlotStream_SamplesSentAsType4_NewSessionGetsFullFrame()
+	public async Task PlotStream_SamplesSentAsType4_NewSessionGetsFullFrame_RemoveReachesLiveSessions()
 	{
 		var plot = new PlotStream("plot");
 		plot.DefineSeries(new PlotSeriesDef("temp"));
@@ -76,6 +76,11 @@ public class JobTests
 		Assert.True(Has(a.Binary(BinFrame.PlotSamples), "plot"));
 		await using var b = await Client.Connect();
 		Assert.True(Has(b.Binary(BinFrame.PlotSamples), "temp"));
+		plot.Remove();
+		byte[] removal = [BinFrame.PlotSamples, 4, 0, .. "plot"u8, 1, 0, 7, 0, 0];   // one CLEAR op with an empty series name
+		byte[]? f;
+		while ((f = a.Binary(BinFrame.PlotSamples)) != null && !f.SequenceEqual(removal)) { }
+		Assert.NotNull(f);
 	}
 
 	[Fact]
