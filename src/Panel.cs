@@ -257,7 +257,8 @@ public class Panel
     }
 
     /// <summary>
-    /// Serializes the passes of Render and RenderFor, which share passEvents and widgetEnableRole.
+    /// Serializes the passes of Render and RenderFor, which share passEvents and widgetEnableRole;
+    /// EnqueueEvent reads widgetEnableRole under it, so it never sees the table half refilled.
     /// The lock is re-entrant, so the recursive Render at the end of a pass runs inside it.
     /// </summary>
     readonly object renderLock = new();
@@ -397,7 +398,7 @@ public class Panel
     internal void EnqueueEvent(string wid, string kind, JsonElement val, WebTerminal from, long seq = 0, string cid = null) {
         if (exited || frozen) return;
         if (from != null && wid != "__panel" && PanelPopout.PoppedAwayFor(ID, from)) return;
-        if (widgetEnableRole.TryGetValue(wid, out var need) && from != null && from.User.Role < need) return;
+        lock (renderLock) if (widgetEnableRole.TryGetValue(wid, out var need) && from != null && from.User.Role < need) return;
         if (from != null && !LockManager.MayOperate(this, wid, from)) return;   // 独占：非持有者的事件静默丢弃
         eventQueue.Enqueue((wid, new PanelEvent(kind, val, seq, cid)));
         // The sender becomes the primary session, so the handler consumes its events while
@@ -728,15 +729,17 @@ internal static class PanelPopout
     /// <summary>
     /// Adding again for the same session overwrites its root.
     /// </summary>
-    public static void Add(int panelId, int sessionId, int rootId) => Holders.GetOrAdd(panelId, _ => new ConcurrentDictionary<int, int>())[sessionId] = rootId;
+    public static void Add(int panelId, int sessionId, int rootId) { lock (Holders) Holders.GetOrAdd(panelId, _ => new ConcurrentDictionary<int, int>())[sessionId] = rootId; }
     /// <summary>
     /// Returns true when no holders are left, including when the panel had none.
     /// </summary>
     public static bool Remove(int panelId, int sessionId) {        // 返回：是否清空
-        if (!Holders.TryGetValue(panelId, out var d)) return true;   // 无记录视为已清空
-        d.TryRemove(sessionId, out _);
-        if (d.IsEmpty) { Holders.TryRemove(panelId, out _); return true; }
-        return false;
+        lock (Holders) {
+            if (!Holders.TryGetValue(panelId, out var d)) return true;   // 无记录视为已清空
+            d.TryRemove(sessionId, out _);
+            if (d.IsEmpty) { Holders.TryRemove(panelId, out _); return true; }
+            return false;
+        }
     }
     public static bool HasHolders(int panelId) => Holders.TryGetValue(panelId, out var d) && !d.IsEmpty;
     /// <summary>
