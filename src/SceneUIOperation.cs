@@ -90,7 +90,7 @@ internal static class OpRegistry
       var k = (op.Session.ID, op.ViewportName);
       // Clears the slot only if it still points to this operation, so ending an operation that was
       // preempted does not evict the one that replaced it.
-      if (ActiveByTarget.TryGetValue(k, out var cur) && cur == op) ActiveByTarget.TryRemove(k, out _);
+      ActiveByTarget.TryRemove(new KeyValuePair<(int, string), CSceneUIOperation>(k, op));
    }
 
    /// <summary>把操作踢出注册表并触发 Terminated。</summary>
