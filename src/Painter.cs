@@ -98,7 +98,15 @@ public class Painter
         lock (flusherInit)
             flusher ??= new Timer(_ => FlushAll(), null, 33, 33);
     }
-    static void FlushAll() { foreach (var p in painters.Values) p.Flush(); }
+    // A tick that finds the previous one still flushing is skipped, so no older frame is posted
+    // after a newer one.
+    static int flushing;
+    static void FlushAll()
+    {
+        if (Interlocked.Exchange(ref flushing, 1) == 1) return;
+        try { foreach (var p in painters.Values) p.Flush(); }
+        finally { Volatile.Write(ref flushing, 0); }
+    }
 
     // -------------- 每终端渲染 --------------
 
