@@ -24,6 +24,7 @@ public static class LockManager
     {
         public WebTerminal Owner;
         public DateTime LastTouch;
+        public Panel Panel;
     }
 
     /// <summary>Lock key is the panel ID alone when the panel uses panel-wide
@@ -57,10 +58,13 @@ public static class LockManager
     public static bool Acquire(Panel panel, string wid, WebTerminal session)
     {
         string key = KeyOf(panel, wid);
-        var e = locks.GetOrAdd(key, _ => new Entry { Owner = session, LastTouch = DateTime.UtcNow });
-        if (!SameHolder(e.Owner, session) && e.Owner.Alive && DateTime.UtcNow - e.LastTouch <= IdleTimeout)
-            return false;
-        e.Owner = session; e.LastTouch = DateTime.UtcNow;
+        var e = locks.GetOrAdd(key, _ => new Entry { Owner = session, LastTouch = DateTime.UtcNow, Panel = panel });
+        lock (e)
+        {
+            if (!SameHolder(e.Owner, session) && e.Owner.Alive && DateTime.UtcNow - e.LastTouch <= IdleTimeout)
+                return false;
+            e.Owner = session; e.LastTouch = DateTime.UtcNow;
+        }
         BroadcastLocks(panel);
         return true;
     }
@@ -78,7 +82,7 @@ public static class LockManager
     public static void ReleaseAll(WebTerminal session)
     {
         foreach (var kv in locks.Where(kv => ReferenceEquals(kv.Value.Owner, session)).ToArray())
-            locks.TryRemove(kv.Key, out _);
+            if (locks.TryRemove(kv.Key, out _)) BroadcastLocks(kv.Value.Panel);
     }
 
     static void BroadcastLocks(Panel panel)
