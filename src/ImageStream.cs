@@ -50,8 +50,8 @@ public class ImageStream
     public void Remove()
     {
         // Removes the entry only if it still refers to this instance.
-        if (Name != null && streams.TryGetValue(Name, out var cur) && ReferenceEquals(cur, this))
-            streams.TryRemove(Name, out _);     // 不在注册表的流重拉时不补发
+        if (Name != null)
+            streams.TryRemove(new KeyValuePair<string, ImageStream>(Name, this));     // 不在注册表的流重拉时不补发
         lastFrame = null;
     }
     /// <summary> 把仍存活的最近帧补发给重拉的客户端。 </summary>
