@@ -33,9 +33,14 @@ public static class Accounts
         return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? ""))).ToLowerInvariant();
     }
 
-    /// <summary>"salt hex:PBKDF2 hex" of a sha256 hex, as an account keeps it.</summary>
-    static string Stretch(string sha256Hex, byte[] salt) => Convert.ToHexString(salt) + ":"
-        + Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(sha256Hex ?? "", salt, 600_000, HashAlgorithmName.SHA256, 32));
+    /// <summary>"salt hex:PBKDF2 hex" of a sha256 hex, as an account keeps it; a fresh random
+    /// salt when none is given.</summary>
+    static string Stretch(string sha256Hex, byte[] salt = null)
+    {
+        salt ??= RandomNumberGenerator.GetBytes(16);
+        return Convert.ToHexString(salt) + ":"
+            + Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(sha256Hex ?? "", salt, 600_000, HashAlgorithmName.SHA256, 32));
+    }
 
     /// <summary>Add or replace a user; the password is hashed here.</summary>
     public static void AddUser(string name, string password, Role role)
@@ -43,7 +48,7 @@ public static class Accounts
         lock (accounts)
         {
             accounts.RemoveAll(a => a.Name == name);
-            accounts.Add(new Account { Name = name, PassHash = Stretch(Hash(password), RandomNumberGenerator.GetBytes(16)), Role = role });
+            accounts.Add(new Account { Name = name, PassHash = Stretch(Hash(password)), Role = role });
         }
     }
 
@@ -65,7 +70,7 @@ public static class Accounts
                         Name = el.GetProperty("name").GetString(),
                         PassHash = Stretch(el.TryGetProperty("passHash", out var ph)
                             ? ph.GetString()?.ToLowerInvariant()
-                            : Hash(el.GetProperty("pass").GetString()), RandomNumberGenerator.GetBytes(16)),
+                            : Hash(el.GetProperty("pass").GetString())),
                     };
                     if (el.TryGetProperty("role", out var r) && Enum.TryParse<Role>(r.GetString(), true, out var role))
                         a.Role = role;
@@ -87,7 +92,7 @@ public static class Accounts
         info = null; token = null;
         Account a;
         lock (accounts) a = accounts.FirstOrDefault(x => x.Name == user);
-        if (a == null || a.PassHash != Stretch(Hash(pass), Convert.FromHexString(a.PassHash[..32]))) return false;
+        if (a == null || a.PassHash != Stretch(Hash(pass), Convert.FromHexString(a.PassHash.Split(':')[0]))) return false;
         info = new UserInfo { Name = a.Name, Role = a.Role, IsAnonymous = false };
         token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         tokens[token] = info;
