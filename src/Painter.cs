@@ -178,7 +178,7 @@ public class Painter
             using var bw = new BinaryWriter(ms);
             // Frame layout: tag 0x01, scene, name, attached prop name, item count, then each
             // item's raw bytes; the count is items, not units.
-            bw.Write((byte)0x01);
+            bw.Write(BinFrame.PainterBatch);
             BinFrame.WriteStr(bw, Scene);
             BinFrame.WriteStr(bw, Name);
             BinFrame.WriteStr(bw, attachedTo);

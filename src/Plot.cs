@@ -103,7 +103,7 @@ public sealed class PlotStream
     /// First byte of every frame BuildFrame produces; each Op constant that follows starts one
     /// operation in the frame body.
     /// </summary>
-    private const byte TypePlot = 4;
+    private const byte TypePlot = BinFrame.PlotSamples;
     private const byte OpDefineSeries = 1;
     private const byte OpAppendSeries = 2;
     private const byte OpReplaceSeries = 3;

@@ -862,7 +862,7 @@ public class WebTerminal : Terminal
                 if (idx > 0) await DrainOrderedAsync(ct);
                 int off = idx * ChunkPayloadBytes;
                 int len = Math.Min(ChunkPayloadBytes, data.Length - off);
-                buf[0] = 0x06;
+                buf[0] = BinFrame.ChunkEnvelope;
                 System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(1), msgId);
                 System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(5), (ushort)idx);
                 System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(7), (ushort)total);

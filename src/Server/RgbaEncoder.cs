@@ -21,25 +21,25 @@ internal static class RgbaEncoder
         switch (codec)
         {
             case ImageStream.CodecType.Raw:
-                return Protocol.BinFrame.MakeRgbaFrame(name, rgba, width, height, 2);
+                return Protocol.BinFrame.MakeRgbaFrame(name, rgba, width, height, (byte)ImageStream.CodecType.Raw);
 
             case ImageStream.CodecType.Deflate:
                 return Protocol.BinFrame.MakeRgbaFrame(name, Protocol.BinFrame.Deflate(rgba),
-                    width, height, 0);
+                    width, height, (byte)ImageStream.CodecType.Deflate);
 
             default:
             {
                 try
                 {
                     var jpeg = EncodeJpeg(rgba, width, height, jpegQuality);
-                    return Protocol.BinFrame.MakeRgbaFrame(name, jpeg, width, height, 1);
+                    return Protocol.BinFrame.MakeRgbaFrame(name, jpeg, width, height, (byte)ImageStream.CodecType.Jpeg);
                 }
                 catch
                 {
                     // If JPEG encoding fails, fall back to deflate so the
                     // client still receives the image.
                     return Protocol.BinFrame.MakeRgbaFrame(name,
-                        Protocol.BinFrame.Deflate(rgba), width, height, 0);
+                        Protocol.BinFrame.Deflate(rgba), width, height, (byte)ImageStream.CodecType.Deflate);
                 }
             }
         }
