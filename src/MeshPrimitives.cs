@@ -87,7 +87,7 @@ public static class MeshPrimitives
         {
             // With segments 4 the angles are 0, π/2, π and 3π/2; SegPoint(segments) lands at 2π,
             // the same point as index 0 up to rounding, which closes the ring.
-            float angle = (float)i * (MathF.PI * 2 / segments);
+            float angle = i * (MathF.PI * 2 / segments);
             return (radius * MathF.Cos(angle), radius * MathF.Sin(angle));
         }
     }
@@ -125,7 +125,7 @@ public static class MeshPrimitives
         {
             double Theta = ((double)s) * 2 * Math.PI / segments;   // 水平角度：经度
             // phi runs from 0 to π, so z goes from +radius at r = 0 to -radius at r = rings.
-            double phi = ((double)r) * Math.PI / rings;             // 垂直角度：纬度
+            double phi = r * Math.PI / rings;                      // 垂直角度：纬度
             return new Vector3(
                 (float)(Math.Sin(phi) * Math.Cos(Theta) * radius),
                 (float)(Math.Sin(phi) * Math.Sin(Theta) * radius),

@@ -126,7 +126,7 @@ public class Panel
     public Panel Closable(bool set) { closableOverride = set; return this; }
     /// <summary>浮窗初始位置（左上角 px）+ 轴心 pivot + 锚在屏幕父节点上的 pivot（0..1）。默认 0,0,0,0,0,0。</summary>
     public Panel InitPos(int left, int top, float myPivotX = 0, float myPivotY = 0, float screenPivotX = 0, float screenPivotY = 0)
-    { initPos = new[] { (float)left, top, myPivotX, myPivotY, screenPivotX, screenPivotY }; return this; }
+    { initPos = new[] { left, top, myPivotX, myPivotY, screenPivotX, screenPivotY }; return this; }
     /// <summary>声明为视口工具栏：紧贴视口边角，隐藏标题栏。</summary>
     public Panel AsToolbarPanel(string viewport, ToolbarAnchor anchor = ToolbarAnchor.LeftTop)
     {
@@ -628,7 +628,7 @@ public class Panel
         var msg = Wire.Msg("panel");
         msg["id"] = ID;
         msg["global"] = Terminal is ServerTerminal;
-        var defPayload = new Dictionary<string, object> {
+        var def = new Dictionary<string, object> {
             ["title"] = title ?? $"Panel {ID}",
             ["showTitle"] = showTitle,
             ["cell"] = cell,
@@ -655,7 +655,6 @@ public class Panel
             ["poppedOut"] = poppedOut,
             ["widgets"] = widgets
         };
-        var def = defPayload;
         if (hoverMenu) {
             def["hovermenu"] = true;
             def["hoverPattern"] = hoverPattern ?? "";

@@ -105,7 +105,7 @@ public class PickPoints : SceneUIOperation<PickFeedback> {
     // without a points key.
     Vector3[] pts;
     lock (committed) pts = committed.ToArray();
-    if (pts.Length > 0) spec["points"] = pts.Select(p => (object)Wire.Vec(p)).ToList();
+    if (pts.Length > 0) spec["points"] = pts.Select(p => Wire.Vec(p)).ToList();
   }
 }
 

@@ -201,10 +201,9 @@ public class Viewport : Panel
     /// <summary>The "transport" message of SetTransport; the pixel stream coordinator replays it to new sessions.</summary>
     internal static string TransportMessage(string viewportName, Transport transport, PixelStreamOptions? options)
     {
-        const string type = "transport";
         // The message carries the viewport name and the numeric transport mode, plus size, fps and
         // quality only when options are given.
-        var msg = Wire.Msg(type);
+        var msg = Wire.Msg("transport");
         msg["viewport"] = viewportName;
         msg["mode"] = (int)transport;
         if (options is not null) msg["options"] = new Dictionary<string, object?>

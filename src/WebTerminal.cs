@@ -169,8 +169,7 @@ public class WebTerminal : Terminal
     internal void StorePointerReport(string viewport, PointerPose incoming)
     {
         if (string.IsNullOrEmpty(viewport)) return;
-        incoming = incoming with { ReportTick = Environment.TickCount64 };
-        pointerPoses[viewport] = incoming;
+        pointerPoses[viewport] = incoming with { ReportTick = Environment.TickCount64 };
     }
 
     /// <summary>
@@ -183,10 +182,10 @@ public class WebTerminal : Terminal
         if (string.IsNullOrEmpty(viewport)) return;
         var now = Environment.TickCount64;
         cameraPoses.TryGetValue(viewport, out var prev);
-        incoming = incoming with { ByUserGesture = gesture };
-        incoming = incoming with { ReportTick = now };
-        incoming = incoming with { LastGestureTick = gesture ? now : prev.LastGestureTick };
-        cameraPoses[viewport] = incoming;
+        cameraPoses[viewport] = incoming with
+        {
+            ByUserGesture = gesture, ReportTick = now, LastGestureTick = gesture ? now : prev.LastGestureTick
+        };
     }
 
     /// Tunables over built-in defaults:

@@ -18,8 +18,7 @@ public static class BuildInfo
         // "0.0.0".
         var raw = asm?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(raw)) return raw.Trim();
-        var v = asm?.GetName().Version?.ToString();
-        return v ?? "0.0.0";
+        return asm?.GetName().Version?.ToString() ?? "0.0.0";
     }
 
     /// <summary>库/包版本（InformationalVersion 即 NuGet 包版本）</summary>
