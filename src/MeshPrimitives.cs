@@ -53,9 +53,9 @@ public static class MeshPrimitives
         if (height <= 0) throw new ArgumentOutOfRangeException(nameof(height));
         if (segments < 3) throw new ArgumentOutOfRangeException(nameof(segments));
 
-        // halfH is the bottom z (-h/2) and halfT the top z; a height of 2 gives -1 and 1.
-        float halfH = -height / 2;
-        float halfT = height / 2;
+        // A height of 2 gives a bottom z of -1 and a top z of 1.
+        float bottomZ = -height / 2;
+        float topZ = height / 2;
         // Each segment emits 6 side vertices and, with caps, 6 cap vertices, 3 floats each; 24
         // segments with caps give 864 floats.
         var list = new List<float>(segments * (caps ? 12 : 6) * 3);
@@ -66,8 +66,8 @@ public static class MeshPrimitives
                 (float x1, float y1) = SegPoint(i + 1);
                 // The side quad between angles i and i+1 becomes two triangles spanning bottom to
                 // top.
-                Add(x0, y0, halfH); Add(x1, y1, halfH); Add(x1, y1, halfT);
-                Add(x0, y0, halfH); Add(x1, y1, halfT); Add(x0, y0, halfT);
+                Add(x0, y0, bottomZ); Add(x1, y1, bottomZ); Add(x1, y1, topZ);
+                Add(x0, y0, bottomZ); Add(x1, y1, topZ); Add(x0, y0, topZ);
             }
         if (!caps) return list.ToArray();
 
@@ -76,10 +76,10 @@ public static class MeshPrimitives
             {
                 (float x0, float y0) = SegPoint(i);
                 (float x1, float y1) = SegPoint(i + 1);
-                // The top cap fans from (0,0,halfT) in x0-then-x1 order, and the bottom cap uses
+                // The top cap fans from (0,0,topZ) in x0-then-x1 order, and the bottom cap uses
                 // the reverse order, so the two caps wind opposite ways.
-                Add(0, 0, halfT); Add(x0, y0, halfT); Add(x1, y1, halfT);
-                Add(0, 0, halfH); Add(x1, y1, halfH); Add(x0, y0, halfH);
+                Add(0, 0, topZ); Add(x0, y0, topZ); Add(x1, y1, topZ);
+                Add(0, 0, bottomZ); Add(x1, y1, bottomZ); Add(x0, y0, bottomZ);
             }
         return list.ToArray();
         void Add(float x, float y, float z) { list.Add(x); list.Add(y); list.Add(z); }
@@ -123,12 +123,12 @@ public static class MeshPrimitives
         }
         Vector3 Pos(int s, int r)
         {
-            double Theta = ((double)s) * 2 * Math.PI / segments;   // 水平角度：经度
+            double theta = ((double)s) * 2 * Math.PI / segments;   // 水平角度：经度
             // phi runs from 0 to π, so z goes from +radius at r = 0 to -radius at r = rings.
             double phi = r * Math.PI / rings;                      // 垂直角度：纬度
             return new Vector3(
-                (float)(Math.Sin(phi) * Math.Cos(Theta) * radius),
-                (float)(Math.Sin(phi) * Math.Sin(Theta) * radius),
+                (float)(Math.Sin(phi) * Math.Cos(theta) * radius),
+                (float)(Math.Sin(phi) * Math.Sin(theta) * radius),
                 (float)(Math.Cos(phi) * radius));
         }
     }

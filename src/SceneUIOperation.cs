@@ -214,10 +214,10 @@ public abstract class SceneUIOperation<T> : CSceneUIOperation
       OpRegistry.Register(this);   // 含抢占旧操作
       started = true;
       spec["viewport"] = viewportName;
-      List<Dictionary<string, object>> into;
+      List<Dictionary<string, object>> states;
       // Copies under the lock and sends every buffered state uncompacted, unlike MigrateTo.
-      lock (statesLock) into = pendingStates.ToList();
-      if (into.Count > 0) spec["states"] = into;
+      lock (statesLock) states = pendingStates.ToList();
+      if (states.Count > 0) spec["states"] = states;
       Target.PostText(Wire.Ser(StartMsg(spec)));
    }
 
@@ -243,10 +243,10 @@ public abstract class SceneUIOperation<T> : CSceneUIOperation
       // A dead old target gets no "end"; the new one gets a full "start" with the same OpID.
       if (old != null && old.Alive)
       {
-         var m0 = Wire.Msg("wsop");
-         m0["kind"] = "end";
-         m0["op"] = OpID;
-         old.PostText(Wire.Ser(m0));
+         var endMsg = Wire.Msg("wsop");
+         endMsg["kind"] = "end";
+         endMsg["op"] = OpID;
+         old.PostText(Wire.Ser(endMsg));
       }
       var spec = ToOp();
       spec["viewport"] = ViewportName;   // 迁走的操作换边后同样按名解析目标层
