@@ -49,10 +49,10 @@ public class FollowMouse : SceneUIOperation<FollowFeedback>
             // Only a JSON true counts; a string "true" or the number 1 leaves Clicked false.
             if (data.TryGetProperty("clicked", out var c)) f.Clicked = c.ValueKind == JsonValueKind.True;
             if (data.TryGetProperty("points", out var p) && p.ValueKind == JsonValueKind.Array)
-                f.Points = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(p.EnumerateArray(),
-                        q => q.ValueKind == JsonValueKind.Array && q.GetArrayLength() >= 3),
-                    q => new Vector3((float)q[0].GetDouble(), (float)q[1].GetDouble(), (float)q[2].GetDouble())));
+                f.Points = p.EnumerateArray()
+                    .Where(q => q.ValueKind == JsonValueKind.Array && q.GetArrayLength() >= 3)
+                    .Select(q => new Vector3((float)q[0].GetDouble(), (float)q[1].GetDouble(), (float)q[2].GetDouble()))
+                    .ToArray();
         }
         lock (committed)
         {
