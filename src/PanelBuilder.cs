@@ -28,7 +28,7 @@ public class PanelBuilder<T> : PanelBuilder
    /// <summary>关闭面板并把 <paramref name="val"/> 返回给调用方。</summary>
    public void Exit(T val) => ((Panel<T>)Panel).Exit(val);
 
-   public delegate void PanelHandler(PanelBuilder<T> pb);
+   public new delegate void PanelHandler(PanelBuilder<T> pb);
 }
 
 /// <summary>

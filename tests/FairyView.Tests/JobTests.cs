@@ -78,7 +78,7 @@ public class JobTests
 		Assert.True(Has(b.Binary(BinFrame.PlotSamples), "temp"));
 		plot.Remove();
 		byte[] removal = [BinFrame.PlotSamples, 4, 0, .. "plot"u8, 1, 0, 7, 0, 0];   // one CLEAR op with an empty series name
-		byte[]? f;
+		byte[] f;
 		while ((f = a.Binary(BinFrame.PlotSamples)) != null && !f.SequenceEqual(removal)) { }
 		Assert.NotNull(f);
 	}
