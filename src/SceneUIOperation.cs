@@ -178,8 +178,8 @@ public abstract class SceneUIOperation<T> : CSceneUIOperation
    public Action Finished;
 
    /// <summary>
-   /// False until StartOn has posted nothing yet; while false, states are only buffered and End
-   /// sends no "end".
+   /// False until StartOn has registered the operation; while false, states are only buffered and
+   /// End sends no "end".
    /// </summary>
    private bool started;
    /// <summary>
