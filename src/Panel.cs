@@ -439,7 +439,7 @@ public class Panel
             }
             else
             {
-                var wt = Terminal is WebTerminal w ? w : null;
+                var wt = Terminal as WebTerminal;
                 var recvs = PrivateReceivers();
                 // The sender counts only if it is a receiver; otherwise the owning WebTerminal is
                 // primary. If the owner is not a WebTerminal, primary is null and the events are

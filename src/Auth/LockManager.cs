@@ -44,7 +44,7 @@ public static class LockManager
     {
         string key = KeyOf(panel, wid);
         if (!locks.TryGetValue(key, out var e)) return true;        // free
-        if ((SameHolder(e.Owner, session)) || !e.Owner.Alive || DateTime.UtcNow - e.LastTouch > IdleTimeout) return true;  // mine / stale / expired
+        if (SameHolder(e.Owner, session) || !e.Owner.Alive || DateTime.UtcNow - e.LastTouch > IdleTimeout) return true;  // mine / stale / expired
         return false;
     }
 
