@@ -81,8 +81,11 @@ public static class LockManager
 
     public static void ReleaseAll(WebTerminal session)
     {
+        var panels = new HashSet<Panel>();
         foreach (var kv in locks.Where(kv => ReferenceEquals(kv.Value.Owner, session)).ToArray())
-            if (locks.TryRemove(kv.Key, out _)) BroadcastLocks(kv.Value.Panel);
+            if (locks.TryRemove(kv.Key, out _)) panels.Add(kv.Value.Panel);
+        // Once per panel, however many of its widgets the session held.
+        foreach (var p in panels) BroadcastLocks(p);
     }
 
     static void BroadcastLocks(Panel panel)
